@@ -46,5 +46,11 @@ namespace LanleNo.Tests
             }
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void SelfTestImportsTheKey()
+        {
+            Assert.Equal(0, RunUpdater("--selftest"));
+        }
     }
 }
