@@ -177,10 +177,10 @@ namespace LanleNo
         public static string FullPath(string rel)
         {
             string full = Path.GetFullPath(Path.Combine(Ctx.InstDir, rel.Replace('/', '\\')));
-            // GetFullPath resolves any remaining ".." or rooted segment. The trailing backslash
+            // GetFullPath resolves any remaining ".." or rooted segment. The trailing separator
             // makes a sibling folder such as "<InstDir>2" fail the prefix test. The comparison
             // ignores case because Windows paths are case-insensitive.
-            if (!full.StartsWith(Ctx.InstDir + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!full.StartsWith(Ctx.InstDir + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                 throw new UpdateError("chemin hors du dossier d'installation : " + rel, false);
             return full;
         }

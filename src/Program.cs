@@ -455,7 +455,7 @@ namespace LanleNo
         // ---------------------------------------------------------
         //  Téléchargement en dehors de l'app → backup de l'app installée → remplacement des seuls fichiers modifiés
         // ---------------------------------------------------------
-        static void ApplyManifest(Manifest m, UpdateForm form)
+        internal static void ApplyManifest(Manifest m, UpdateForm form)
         {
             Manifest installed = ReadInstalledState();
 
@@ -759,7 +759,7 @@ namespace LanleNo
         //  Surveillance d'une mise à jour fraîche : pendant 30 s au plus, si l'app se ferme sans avoir
         //  confirmé son démarrage, retour arrière automatique puis relance.
         // ---------------------------------------------------------
-        static void MonitorNewVersion(Process p, UpdateForm form)
+        internal static void MonitorNewVersion(Process p, UpdateForm form)
         {
             if (p == null) return;
             Stopwatch t = Stopwatch.StartNew();
