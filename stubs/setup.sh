@@ -32,5 +32,5 @@ if [ ! -f certs/server.crt ]; then
 fi
 if ! cmp -s certs/ca.crt /usr/local/share/ca-certificates/abp-local-update-ca.crt; then
     cp certs/ca.crt /usr/local/share/ca-certificates/abp-local-update-ca.crt
-    update-ca-certificates >/dev/null
+    update-ca-certificates --fresh >/dev/null 2>&1
 fi

@@ -31,12 +31,15 @@ namespace LanleNo.Tests
             foreach (string f in Directory.GetFiles(Build)) File.Copy(f, Path.Combine(Inst, "Updater", Path.GetFileName(f)));
             Install("1.0.0", "ABP Trigger APP.exe", File.ReadAllBytes(Path.Combine(Build, "app-stand-in")));
             VersionJson("{\"app\":\"1.0.0\"}");
+            Assert.False(Listening(), "127.0.0.1:443 est déjà pris (le serveur de stubs/start.sh ? kill $(cat run/server.pid))");
             server = Start("python3", "\"" + Path.Combine(Root, "stubs", "update_server.py") + "\" \"" + Pub + "\"");
-            for (int i = 0; i < 100; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", 443)) break; }
-                catch (SocketException) { Thread.Sleep(100); }
-            }
+            for (int i = 0; i < 100 && !Listening(); i++) Thread.Sleep(100);
+        }
+
+        static bool Listening()
+        {
+            try { using (new TcpClient("127.0.0.1", 443)) return true; }
+            catch (SocketException) { return false; }
         }
 
         // Écrit les fichiers de l'app (chemin, contenu, ...) dans un dossier source et l'y publie.
