@@ -10,7 +10,7 @@ inst="$root/run/install"
 pub="$root/run/publish"
 app="$inst/ABP Trigger APP.exe"
 
-dotnet build "$root/src" -nologo -v q >/dev/null
+out=$(dotnet build "$root/src" -nologo -v q -clp:ErrorsOnly) || { echo "$out" >&2; exit 1; }
 mkdir -p "$inst/Updater" "$inst/abp-update" "$pub"
 cp -r "$root/src/bin/Debug/net48/." "$inst/Updater/"
 if [ ! -f "$inst/abp-update/app.json" ]; then
