@@ -33,4 +33,6 @@ fi
 if ! cmp -s certs/ca.crt /usr/local/share/ca-certificates/abp-local-update-ca.crt; then
     cp certs/ca.crt /usr/local/share/ca-certificates/abp-local-update-ca.crt
     update-ca-certificates --fresh >/dev/null 2>&1
+    # --fresh retire aussi les autorités locales du magasin de Mono : on les y remet.
+    cert-sync /etc/ssl/certs/ca-certificates.crt >/dev/null
 fi
