@@ -23,7 +23,7 @@ namespace System.Security.Cryptography
 
     sealed class CngKey
     {
-        internal static readonly X9ECParameters P256 = ECNamedCurveTable.GetByName("secp256r1");
+        static readonly X9ECParameters P256 = ECNamedCurveTable.GetByName("secp256r1");
         internal ECPublicKeyParameters Public;
 
         // Blob public : "ECS1", longueur de clé (32), X, Y.
@@ -48,10 +48,9 @@ namespace System.Security.Cryptography
         public ECDsaCng(CngKey key) { this.key = key; }
         public CngAlgorithm HashAlgorithm { get; set; }
 
-        // Signature brute de 64 octets : r puis s.
+        // Signature brute de 64 octets (longueur vérifiée par Sig) : r puis s.
         public bool VerifyData(byte[] data, byte[] signature)
         {
-            if (signature.Length != 64) return false;
             byte[] hash;
             using (SHA256 sh = SHA256.Create()) hash = sh.ComputeHash(data);
             ECDsaSigner signer = new ECDsaSigner();

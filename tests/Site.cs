@@ -42,7 +42,7 @@ namespace LanleNo.Tests
             catch (SocketException) { return false; }
         }
 
-        // Écrit les fichiers de l'app (chemin, contenu, ...) dans un dossier source et l'y publie.
+        // Écrit les fichiers de l'app (chemin, contenu, ...) dans un dossier source, qu'il rend.
         public string Source(string version, params object[] files)
         {
             string src = Path.Combine(Dir, "src-" + version);
