@@ -567,7 +567,15 @@ namespace LanleNo
                         op.HadOriginal = true;
                     }
                     ops.Add(op);
-                    Files.Move(Path.Combine(StagingDir, f.Sha256), target);
+                    string staged = Path.Combine(StagingDir, f.Sha256);
+                    // Files with identical content share one staged copy: each one but the last
+                    // moves a copy of it.
+                    if (toDownload.FindLastIndex(delegate (ManifestFile o) { return o.Sha256 == f.Sha256; }) > toDownload.IndexOf(f))
+                    {
+                        File.Copy(staged, staged + ".copie", true);
+                        staged += ".copie";
+                    }
+                    Files.Move(staged, target);
                 }
                 foreach (string rel in removals)
                 {

@@ -19,13 +19,14 @@ namespace LanleNo.Tests
         }
 
         // 1.0.0 installée (l'app, data/readme.txt, old.txt), 2.0.0 publiée et installée : readme
-        // changé, big.bin en trois morceaux, l'app inchangée, old.txt retiré.
+        // changé, big.bin en trois morceaux, data/copie.txt identique au readme, l'app inchangée,
+        // old.txt retiré.
         static Site Installed()
         {
             Site s = new Site();
             byte[] app = File.ReadAllBytes(s.App);
             s.Install("1.0.0", "ABP Trigger APP.exe", app, "data/readme.txt", "v1", "old.txt", "ancien");
-            s.Publish(s.Pub, "2.0.0", s.Source("2.0.0", "ABP Trigger APP.exe", app, "data/readme.txt", "v2", "big.bin", Big()), 120000);
+            s.Publish(s.Pub, "2.0.0", s.Source("2.0.0", "ABP Trigger APP.exe", app, "data/readme.txt", "v2", "data/copie.txt", "v2", "big.bin", Big()), 120000);
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Uninstall))
             {
                 k.SetValue("DisplayName", "ABP Trigger APP");
@@ -68,6 +69,7 @@ namespace LanleNo.Tests
             {
                 Assert.Equal("v2", File.ReadAllText(Path.Combine(s.Inst, "data", "readme.txt")));
                 Assert.Equal(Big(), File.ReadAllBytes(Path.Combine(s.Inst, "big.bin")));
+                Assert.Equal("v2", File.ReadAllText(Path.Combine(s.Inst, "data", "copie.txt")));
                 Assert.False(File.Exists(Path.Combine(s.Inst, "old.txt")));
                 Assert.Equal("ancien", File.ReadAllText(Path.Combine(s.State, "backup", "files", "old.txt")));
                 Assert.Contains("data/readme.txt", File.ReadAllText(Path.Combine(s.State, "backup", "journal.json")));
