@@ -51,8 +51,8 @@ namespace LanleNo
                 if (args[i] == "--selftest")
                 {
                     // 0 means the signature self-test passed and the version parser accepts
-                    // "1.2.0". 3 means the parser rejected it. 4 means the self-test threw.
-                    try { Sig.SelfTest(); return Format.IsVersion("1.2.0") ? 0 : 3; }
+                    // UpdaterVersion. 3 means the parser rejected it. 4 means the self-test threw.
+                    try { Sig.SelfTest(); return Format.IsVersion(Ctx.UpdaterVersion) ? 0 : 3; }
                     catch { return 4; }
                 }
                 if (args[i] == "--render-preview" && i + 1 < args.Length) return RenderPreview(args[i + 1]);
@@ -229,7 +229,7 @@ namespace LanleNo
             {
                 Directory.CreateDirectory(dir);
                 // The app's executable is looked up two folders above this updater's executable.
-                string exe = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Application.ExecutablePath)), "ABP Trigger APP.exe");
+                string exe = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(Application.ExecutablePath)), Ctx.AppExeName);
                 object[][] etats = new object[][]
                 {
                     new object[] { "1-verification", 0, VerdictKind.Ok,      CheckTitle,                          CheckSubtitle,                                  -1d, false },
@@ -437,10 +437,9 @@ namespace LanleNo
             // errors postpone the update and open the current app instead of showing an error.
             if (Format.CompareVersions(m.Version, remote) != 0)
                 throw new UpdateError("publication en cours sur le serveur (" + m.Version + " ≠ " + remote + ")", true);
-            // "1.2.0" is this updater's own version and must match the one checked by --selftest.
             // A manifest that needs a newer updater is postponed softly.
-            if (m.MinUpdaterVersion != null && Format.CompareVersions("1.2.0", m.MinUpdaterVersion) < 0)
-                throw new UpdateError("cet Updater (1.2.0) est trop ancien pour la " + m.Version + " — l'app va le mettre à jour", true);
+            if (m.MinUpdaterVersion != null && Format.CompareVersions(Ctx.UpdaterVersion, m.MinUpdaterVersion) < 0)
+                throw new UpdateError("cet Updater (" + Ctx.UpdaterVersion + ") est trop ancien pour la " + m.Version + " — l'app va le mettre à jour", true);
             return m;
         }
 
