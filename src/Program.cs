@@ -245,8 +245,7 @@ namespace LanleNo
                     using (UpdateForm f = new UpdateForm(exe))
                     {
                         f.PreviewState((int)e[1], (VerdictKind)e[2], (string)e[3], (string)e[4], (double)e[5], (bool)e[6], 300f);
-                        Size sc = f.ClientSize;
-                        using (Bitmap bmp = new Bitmap(sc.Width, f.ClientSize.Height))
+                        using (Bitmap bmp = new Bitmap(f.ClientSize.Width, f.ClientSize.Height))
                         {
                             f.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
                             bmp.Save(Path.Combine(dir, (string)e[0] + ".png"), System.Drawing.Imaging.ImageFormat.Png);
@@ -411,8 +410,7 @@ namespace LanleNo
         static Manifest FetchManifest(string remote, UpdateForm form)
         {
             form.SetStatus("Préparation de la mise à jour", "Recherche des fichiers modifiés…", -1);
-            string baseUrl = UpdateBase;
-            string appBase = baseUrl.TrimEnd('/') + "/app/";
+            string appBase = UpdateBase.TrimEnd('/') + "/app/";
 
             byte[] manifestBytes;
             string sig;
@@ -482,7 +480,7 @@ namespace LanleNo
                 // Checking installed files fills 0–15% of the bar. For example, 2 MB checked out
                 // of 8 MB shows 0.0625.
                 if (totalFilesBytes > 0) form.SetStatus("Préparation de la mise à jour", "Vérification des fichiers installés…",
-                    (double)checkedBytes / (double)totalFilesBytes * 0.15);
+                    (double)checkedBytes / totalFilesBytes * 0.15);
             }
             List<string> removals = new List<string>();
             if (installed != null)
@@ -496,8 +494,7 @@ namespace LanleNo
             long totalZ = 0;
             foreach (ManifestFile f in toDownload) totalZ += f.ZSize;
             long doneZ = 0;
-            string baseUrl = UpdateBase;
-            string appBase = baseUrl.TrimEnd('/') + "/app/";
+            string appBase = UpdateBase.TrimEnd('/') + "/app/";
             foreach (ManifestFile f in toDownload)
             {
                 // A staged file is named by its hash. A staging copy left by an interrupted run is
@@ -617,7 +614,7 @@ namespace LanleNo
         /// A total of zero counts as finished (1.0), so a run with nothing to download shows a full
         /// bar instead of dividing by zero.
         /// </summary>
-        static double Ratio(long a, long b) { return b > 0 ? Math.Min(1.0, (double)a / (double)b) : 1.0; }
+        static double Ratio(long a, long b) { return b > 0 ? Math.Min(1.0, (double)a / b) : 1.0; }
 
         static string DownloadLabel(long done, long total)
         {
