@@ -456,14 +456,14 @@ namespace LanleNo
                 }
                 // Décompression + empreinte en une passe.
                 using (FileStream fin = new FileStream(gz, FileMode.Open, FileAccess.Read, FileShare.Read))
-                using (GZipStream gz_ = new GZipStream(fin, CompressionMode.Decompress))
+                using (GZipStream unzip = new GZipStream(fin, CompressionMode.Decompress))
                 using (FileStream fout = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None))
                 using (SHA256 sh = SHA256.Create())
                 {
                     byte[] buf = new byte[256 * 1024];
                     long total = 0;
                     int n;
-                    while ((n = gz_.Read(buf, 0, buf.Length)) > 0)
+                    while ((n = unzip.Read(buf, 0, buf.Length)) > 0)
                     {
                         total += n;
                         // Checked on every block so a compressed object that expands past the
