@@ -85,8 +85,8 @@ namespace LanleNo
     }
 
     /// <summary>
-    /// Soft marks errors that can be treated as non-fatal. Every error raised in this code is
-    /// created with Soft set to false.
+    /// Soft marks errors that can be treated as non-fatal: the update is postponed and the
+    /// current app opens.
     /// </summary>
     class UpdateError : Exception
     {
